@@ -23,7 +23,7 @@ namespace Dopy.Core
         /// <summary>
         /// Unrecognised or differently cased input parses as Standing rather than throwing.
         /// </summary>
-        public static Posture ToPosture(string raw) => raw switch
+        public static Posture ToPosture(this string raw) => raw switch
         {
             "standing" => Posture.Standing,
             "sitting" => Posture.Sitting,

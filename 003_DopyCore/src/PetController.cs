@@ -189,7 +189,7 @@ public sealed class PetController
     {
         // Skips silently with no configured context or no usable variant, so callers need no
         // checks of their own.
-        if (state == Context.SystemActivity.None) return;
+        if (state == Context.SystemActivity.Idle) return;
         var cfg = _engine.Config.Profile.Context;
         if (cfg is null) return;
         Wake();

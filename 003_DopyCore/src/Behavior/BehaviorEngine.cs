@@ -703,8 +703,8 @@ public sealed class BehaviorEngine
             ActiveAnimation = "";
             _persistentActionId = null;
             Phase = LoopPhase.Idle;
-            // With a task the pet shows Working after leaving the work posture.
-            PetState = HasTask ? PetState.Working : PetState.Idle;
+            // With a task the pet shows Busy after leaving the work posture.
+            PetState = HasTask ? PetState.Busy : PetState.Idle;
             Notify();
             return;
         }
@@ -728,7 +728,7 @@ public sealed class BehaviorEngine
             _persistentActionId = null;
             ActiveAnimation = "";
             Phase = LoopPhase.Idle;
-            PetState = HasTask ? PetState.Working : PetState.Idle;
+            PetState = HasTask ? PetState.Busy : PetState.Idle;
             Notify();
         });
     }

@@ -118,7 +118,7 @@ public sealed class ContextDetector
 
     public ContextResult Sample(DateTime now)
     {
-        var front = _signals.ForegroundProcessName().ToLowerInvariant();
+        var front = (_signals.ForegroundProcessName() ?? "").ToLowerInvariant();
 
         if (_signals.IsAudioPlaying())
             _audioOnSince ??= now;
@@ -287,12 +287,12 @@ public sealed class ContextActivityCoordinator
 
         // Decide whether to start a session.
         if (now < _cooldownUntil) return;
-        // Sessions start only from Perch, outside motion or dragging states and in Normal mode.
-        if (state != BehaviorEngine.ActivityState.Perch) return;
+        // Sessions start only from no activity, outside walking or dragging states and in Autonomous mode.
+        if (state != BehaviorEngine.ActivityState.None) return;
 
         var st = _controller.Snapshot.State;
-        if (st == PetState.Walk || st == PetState.Run || st == PetState.FallOrJump || st == PetState.Dragging) return;
-        if (_controller.Snapshot.Mode != BehaviorMode.Normal) return;
+        if (st == PetState.Walking || st == PetState.Dragging) return;
+        if (_controller.Snapshot.Mode != BehaviorMode.Autonomous) return;
         if (!candidateStable || _candidate == SystemActivity.Idle)
         {
             _commitLoggedFor = SystemActivity.Idle;
