@@ -192,7 +192,7 @@ public static class SpriteImageCache
         // Subject's rightmost column -> distance from the window's right edge in DIPs,
         // with the scaled frame centered on the stage.
         double scale = SpriteLibrary.GlobalScale;
-        double stageW = SpriteLibrary.StageSize.W;
+        double stageW = SpriteLibrary.StageSize.w;
         double subjectW = w * scale;
         // Columns to the right of the last content column, scaled: w=100, maxCol=79 and scale 2
         // give 40 DIPs.

@@ -23,7 +23,7 @@ public sealed class CatElement : FrameworkElement
 	/// can only be moved together with its bottom edge, so the two windows are kept glued with a fixed height). The cat's
 	/// feet ride this far above the window's bottom edge, and the bubble's clearance is measured from there instead.	</summary>
 	public static double ControlBarReserve
-		=> ControlBar.MeasuredHeight(Core.Behavior.BehaviorEngine.ActivityState.Idle) + ControlBarGap + ControlBarBottom;
+		=> ControlBar.MeasuredHeight(Core.Behavior.BehaviorEngine.ActivityState.None) + ControlBarGap + ControlBarBottom;
 	/// <summary>
 	/// Gap between the control bar's top and the cat's feet; adds into ControlBarReserve, so
 	/// changing it moves the feet and the whole bubble stack.
@@ -69,7 +69,7 @@ public sealed class CatElement : FrameworkElement
 		var height = ControlBarReserve + Math.Max(stageH, headRoom) + BubbleTopMargin;
 		// The 28 and 8 are side padding; the width fits whichever is wider, the stage or the idle
 		// control bar.
-		return new Size(Math.Max(stageW + 28, ControlBar.MeasuredWidth(Core.Behavior.BehaviorEngine.ActivityState.Idle) + 8), height);
+		return new Size(Math.Max(stageW + 28, ControlBar.MeasuredWidth(Core.Behavior.BehaviorEngine.ActivityState.None) + 8), height);
 	}
 
 	/// <summary>	Distance from the feet up to the sitting cat's head top; the head top sits 35 source rows below the frame's top edge.	</summary>
@@ -137,8 +137,8 @@ public sealed class CatElement : FrameworkElement
 	public void TickAutoMeow() {
 		if (Controller is null) return;
 		if (Controller.IsWallHidden) return;
-		// No automatic meow while dragged or grounded.
-		if (Controller.Posture is Core.Posture.Dragging or Core.Posture.Grounded) return;
+		// No automatic meow while dragged or walking.
+		if (Controller.Snapshot.State is Core.PetState.Dragging or Core.PetState.Walking) return;
 		var now = DateTime.UtcNow;
 		if (now < _nextAutoMeowAt) return;
 		// Never stacks a new meow over one still showing.

@@ -46,14 +46,14 @@ public sealed class ControlBar : Border
 
     private static (string Title, string Cmd)[] ActivityItems(ActivityState state) => state switch
     {
-        ActivityState.WritingInOffice => [("不写辣", "stop")],
-        ActivityState.Knitting => [("不织辣", "stop")],
-        ActivityState.Playing => [("不玩辣", "stop")],
-        ActivityState.Exhausted => [("玩够辣", "stop")],
-        ActivityState.Fishing => [("不摸辣", "stop")],
-        ActivityState.Sleeping => [("睡醒啦!", "stop")],
-        ActivityState.Hiding => [("出来吧!", "comeout")],
-        ActivityState.ActivityRest => [("歇会儿", "stop")],
+        ActivityState.Write => [("不写辣", "stop")],
+        ActivityState.Knit => [("不织辣", "stop")],
+        ActivityState.Play => [("不玩辣", "stop")],
+        ActivityState.Phone => [("玩够辣", "stop")],
+        ActivityState.Fish => [("不摸辣", "stop")],
+        ActivityState.Sleep => [("睡醒啦!", "stop")],
+        ActivityState.Peek => [("出来吧!", "comeout")],
+        ActivityState.Activity => [("歇会儿", "stop")],
         _ => StateItems,
     };
 
@@ -61,7 +61,7 @@ public sealed class ControlBar : Border
     /// Every non-idle state gets its own stop item plus resize. Idle and any unlisted state show
     /// the full list, and the resize entry is not repeated.
     /// </summary>
-    private static (string Title, string Cmd)[] Items(ActivityState state) => state == ActivityState.Idle
+    private static (string Title, string Cmd)[] Items(ActivityState state) => state == ActivityState.None
         ? StateItems
         : [.. ActivityItems(state), ("调整大小", "resize")];
 

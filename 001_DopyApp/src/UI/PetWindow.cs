@@ -382,7 +382,7 @@ public sealed class PetWindow : Window
             case "ctxmusic": ctrl.StartSystemActivity(SystemActivity.Music, true); break;
             case "ctxvideo": ctrl.StartSystemActivity(SystemActivity.Video, true); break;
             case "ctxcoding": ctrl.StartSystemActivity(SystemActivity.Coding, true); break;
-            case "ctxoffice": ctrl.StartSystemActivity(SystemActivity.OfficeDocument, true); break;
+            case "ctxoffice": ctrl.StartSystemActivity(SystemActivity.Office, true); break;
             case "ctxaircon": ctrl.StartSystemActivity(SystemActivity.Aircon, true); break;
             // This returns early, so it skips the suppression below and the bar stays up to show
             // the toggled state.
@@ -391,22 +391,22 @@ public sealed class PetWindow : Window
             case "stop": // "Stopped" always returns the pet to the stand sprite
                 switch (ctrl.ActivityState)
                 {
-                    case ActivityState.Sleeping:
+                    case ActivityState.Sleep:
                         ctrl.WakeUp();
                         break;
-                    case ActivityState.Playing:
+                    case ActivityState.Play:
                         ctrl.StopPlay();
                         break;
-                    case ActivityState.WritingMode:
-                    case ActivityState.PhoneMode:
-                    case ActivityState.KnittingMode:
-                    case ActivityState.FishingMode:
+                    case ActivityState.Write:
+                    case ActivityState.Phone:
+                    case ActivityState.Knit:
+                    case ActivityState.Fish:
                         ctrl.StopWork();
                         break;
-                    case ActivityState.Home:
+                    case ActivityState.Peek:
                         ctrl.ComeOutFromWall();
                         break;
-                    case ActivityState.SystemActivity:
+                    case ActivityState.Activity:
                         ctrl.StopSystemActivity();
                         break;
                 }
@@ -623,8 +623,7 @@ public sealed class PetWindow : Window
         var ctrl = _controller;
         if (ctrl.IsWallHidden) return;
 
-        // The meow plays before the exiting, sleeping and downed checks, so those clicks still
-        // meow.
+        // The meow plays before the exiting and sleeping checks, so those clicks still meow.
         _cat.PopMeow(false); // every click can meow (random pool)
         if (ctrl.IsExiting) return;
 
@@ -633,11 +632,9 @@ public sealed class PetWindow : Window
             ctrl.WakeUp();
             return;
         }
-        // A downed pet ignores clicks apart from the meow.
-        if (ctrl.Posture == Posture.Downed) return;
 
         // While playing, a tap gets the play reaction instead of the usual click handling.
-        if (ctrl.ActivityState == ActivityState.Playing)
+        if (ctrl.ActivityState == ActivityState.Play)
         {
             ctrl.ReactToClick();
             return;
@@ -645,7 +642,7 @@ public sealed class PetWindow : Window
 
         if (n == 2) // double-click
         {
-            if (ctrl.Posture == Posture.Lying)
+            if (ctrl.Posture == Posture.Sitting)
                 ctrl.LieRest();
             else
                 ctrl.SwapToStand();
@@ -818,7 +815,7 @@ public sealed class PetWindow : Window
     public void CheckEdgeOcclusionAfterDrag()
     {
         // When already home, a drop near an edge does not start a second hide.
-        if (_controller.ActivityState == ActivityState.Home) return;
+        if (_controller.ActivityState == ActivityState.Peek) return;
         Rect s = CurrentScreenRect();
         Rect r = _cat.CatContentRect();
         double left = Left + r.X, right = Left + r.X + r.Width;

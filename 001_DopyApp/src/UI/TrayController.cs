@@ -34,7 +34,7 @@ public sealed class TrayController
         _walkTimer = StartWalkAnimation();
         _tray.ContextMenu = BuildMenu();
         // Double-click the tray icon: play the default pet animation.
-        _tray.TrayMouseDoubleClick += (_, _) => _controller.PlayAnimation("happy1", oneShot: false, overlay: true);
+        _tray.TrayMouseDoubleClick += (_, _) => _controller.PlayAnimation("happy1", false, true);
     }
 
     private void LoadWalkAnimation()
@@ -49,7 +49,7 @@ public sealed class TrayController
         }
         else
         {
-            ImageSource? fallback = CatHeadIcon.Image(sleeping: false, size: 18);
+            ImageSource? fallback = CatHeadIcon.Image(blink: false, pointSize: 18);
             if (fallback is not null)
             {
                 _tray.IconSource = fallback;
