@@ -521,6 +521,13 @@ public sealed class PetWindow : Window
         }
         if (!_cat.CatHit(p, 4)) return;
 
+        // WPF counts clicks on the press only, so the count is taken here. Taking the max keeps
+        // the highest count seen in the grace window: a quick second press brings 2, and one
+        // DispatchClicks(2) fires instead of two single clicks.
+        _pendingClicks = Math.Max(_pendingClicks, e.ClickCount);
+        // Capture raises a MouseMove of its own; taken before the drag starts, that move is not
+        // counted as a drag.
+        CaptureMouse();
         _didDrag = false;
         _isDragging = true;
         _dragCursorStart = CursorDip();
@@ -529,7 +536,6 @@ public sealed class PetWindow : Window
         // When wall-hidden, BeginDragging is skipped. OnMouseUp likewise returns before
         // EndDragging, so the two calls stay paired.
         if (!_controller.IsWallHidden) _controller.BeginDragging();
-        CaptureMouse();
     }
 
     private void OnMouseMove(object sender, MouseEventArgs e)
@@ -594,11 +600,6 @@ public sealed class PetWindow : Window
         // lets a fast double-click register as one).
         if (!_didDrag && !_cat.Resizing)
         {
-            // WPF reports ClickCount 1 on the first release and 2 on a quick second one. Taking
-            // the max keeps the highest count seen in the grace window. For example, a release
-            // with count 1 starts the 320 ms timer, a second release with count 2 restarts it, and
-            // then one DispatchClicks(2) fires instead of two single clicks.
-            _pendingClicks = Math.Max(_pendingClicks, e.ClickCount);
             _clickTimer?.Stop();
             // Each release restarts the wait, so the click is dispatched 320 ms after the last
             // release, not the first.
@@ -642,7 +643,7 @@ public sealed class PetWindow : Window
 
         if (n == 2) // double-click
         {
-            if (ctrl.Posture == Posture.Sitting)
+            if (ctrl.Posture == Posture.Standing)
                 ctrl.LieRest();
             else
                 ctrl.SwapToStand();
