@@ -10,7 +10,6 @@ namespace Hardcodet.Wpf.TaskbarNotification;
 public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
 {
     private readonly Dictionary<ImageSource, Icon> _icons = new();
-    private ImageSource? _iconSource;
 
     public TaskbarIcon()
     {
@@ -27,10 +26,8 @@ public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
     /// </summary>
     public new ImageSource? IconSource
     {
-        get => _iconSource;
         set
         {
-            _iconSource = value;
             Icon? icon = null;
             if (value is BitmapSource bitmap && !_icons.TryGetValue(bitmap, out icon))
             {
