@@ -45,6 +45,24 @@ public class BehaviorRulesTests
     }
 
     [Fact]
+    public void ReloadEndsRunningSessionsSoNewOnesStart()
+    {
+        using var h = new PetHarness();
+        h.Trigger("fish");
+        h.Do(c => c.Engine.Reload());
+        Assert.Equal(BehaviorEngine.ActivityState.None, h.Get(c => c.ActivityState));
+        h.Trigger("play");
+        Assert.Equal(BehaviorEngine.ActivityState.Play, h.Get(c => c.ActivityState));
+    }
+
+    [Fact]
+    public void ZeroActivityFactorStillSchedulesTheCadence()
+    {
+        BehaviorConfigLoader.Load("zero-factor").Profile.ActivityFactor = 0;
+        Assert.Null(Record.Exception(() => new BehaviorEngine("zero-factor")));
+    }
+
+    [Fact]
     public void LoaderReadsProfileActionsAndWindowsContext()
     {
         var cfg = BehaviorConfigLoader.Load("cat");

@@ -141,7 +141,7 @@ public sealed class BehaviorEngine
 
     public void Reload(string profileId = "cat")
     {
-        _runner.Cancel();
+        CancelAll();
         Config = BehaviorConfigLoader.Reload(profileId);
         IdleStateId = Config.Profile.DefaultIdle;
         Phase = LoopPhase.Idle;
@@ -319,7 +319,7 @@ public sealed class BehaviorEngine
             var paceAway = CurrentPace()?.AwayScale ?? 1.0;
             // Deep sleep has no one-shot flag and no auto-wake time. Only returning input, a click
             // or an explicit wake ends it.
-            if (idleSec >= Config.Profile.AwaySleepAfterSec * paceAway)
+            if (idleSec >= Config.Profile.AwaySleepAfterSec * paceAway && RestAvailable("sleep"))
             {
                 Log.Info($"away {(int)idleSec}s -> auto deep sleep until activity (scale={paceAway:F2})");
                 RequestRest("sleep", null, autonomous: true);
@@ -1671,13 +1671,13 @@ public sealed class BehaviorEngine
             // example, Apm 6 gives 10 s, jittered to 7–14 s. The fatigue and activity factors are
             // applied after the clamp.
             delay = Math.Min(Math.Max(60.0 / pace.Apm * (0.7 + Rng.NextDouble() * 0.7), pace.DelayMin), pace.DelayMax)
-                * fatigueScale / Config.Profile.ActivityFactor;
+                * fatigueScale / Math.Max(0.05, Config.Profile.ActivityFactor);
         }
         else
         {
             var cadence = Config.Profile.IdleCadence;
             delay = (cadence.Min + Rng.NextDouble() * (cadence.Max - cadence.Min))
-                * fatigueScale / Config.Profile.ActivityFactor;
+                * fatigueScale / Math.Max(0.05, Config.Profile.ActivityFactor);
         }
         // Never sooner than 0.2 s.
         _nextIdleActionAt = DateTime.UtcNow.AddSeconds(Math.Max(0.2, delay));
