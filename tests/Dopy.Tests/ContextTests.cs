@@ -36,7 +36,7 @@ public class ContextTests
         var coding = Sample(new Signals { Front = "Code", Audio = true, Running = ["spotify"] });
         Assert.Equal((SystemActivity.Coding, MediaOverlay.Music), (coding.Primary, coding.Overlay));
         Assert.Equal(SystemActivity.Terminal, Sample(new Signals { Front = "pwsh" }).Primary);
-        Assert.Equal(SystemActivity.Music, Sample(new Signals { Front = "explorer", Audio = true, Running = ["spotify"] }).Primary);
+        Assert.Equal(SystemActivity.Music, Sample(new Signals { Front = "explorer", Audio = true, Running = ["Spotify"] }).Primary);
         var video = Sample(new Signals { Front = "chrome", Audio = true });
         Assert.Equal((SystemActivity.Video, MediaOverlay.Video), (video.Primary, video.Overlay));
         Assert.Equal(SystemActivity.Movie, Sample(new Signals { Front = "chrome", Audio = true, Covers = true }, userIdle: 120).Primary);

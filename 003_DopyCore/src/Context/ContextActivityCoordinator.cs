@@ -140,7 +140,7 @@ public sealed class ContextDetector
         // A browser in front counts as video only while sustained audio plays.
         var videoFront = videoApp || (browserApp && audioSustained);
         // Music running anywhere counts, not just in front.
-        var musicPlaying = Config.Bundles("music").Overlaps(runningProcs);
+        var musicPlaying = Config.Bundles("music").Overlaps(runningProcs.Select(p => p.ToLowerInvariant()));
 
         var primary = SystemActivity.Idle;
         var conf = 0.50;
