@@ -28,7 +28,7 @@ public sealed class PetController
     public bool ClickLocked { get; private set; }
 
     /// <summary>工作行为候选；配置未给出时用默认列表。</summary>
-    public List<string> BusyVariants => BehaviorConfigLoader.Load("cat").Profile.BusyVariants ?? ["write", "phone"];
+    public List<string> BusyVariants => _engine.Config.Profile.BusyVariants ?? ["write", "phone"];
 
     /// <summary>
     /// Owns the behaviour decisions; the controller only mirrors its outputs into Snapshot and
@@ -365,9 +365,10 @@ public sealed class PetController
         if (cts.Token.IsCancellationRequested) return;
         Snapshot.BubbleText = "";
         _engine.HasBubble = false;
-        // Only returns to Idle when nothing else (a task or an animation) should keep the current
-        // state.
-        if (Snapshot.Task == null && string.IsNullOrEmpty(_engine.ActiveAnimation))
+        // Only returns to Idle when nothing else (a task, an animation, a walk or a drag) should
+        // keep the current state.
+        if (Snapshot.Task == null && string.IsNullOrEmpty(_engine.ActiveAnimation)
+            && Snapshot.State != PetState.Walking && Snapshot.State != PetState.Dragging)
         {
             Snapshot.State = PetState.Idle;
             _engine.PetState = PetState.Idle;
@@ -425,7 +426,7 @@ public sealed class PetController
         // Walking lasts one "stand" clip duration before it settles.
         try { await Task.Delay(TimeSpan.FromSeconds(Sprites.SpriteLibrary.Duration("stand")), cts.Token).ConfigureAwait(true); }
         catch (OperationCanceledException) { return; }
-        if (Snapshot.Task == null && string.IsNullOrEmpty(_engine.ActiveAnimation))
+        if (Snapshot.State == PetState.Walking && Snapshot.Task == null && string.IsNullOrEmpty(_engine.ActiveAnimation))
         {
             Snapshot.State = PetState.Idle;
             _engine.PetState = PetState.Idle;

@@ -52,6 +52,8 @@ public class PetJobsTests
         Assert.Equal(PetState.Busy, h.Get(c => c.Snapshot.State));
         Assert.Equal(Posture.Working, h.Get(c => c.Posture));
         Assert.Contains(h.Get(c => c.BusyVariant), new[] { "write", "phone", "knit" });
+        // A profile without busy variants of its own works with the default two, not the cat's.
+        Assert.Equal(["write", "phone"], new PetController("no-busy-variants").BusyVariants);
         h.Do(c => c.UpdateTask(0.6));
         Assert.Equal(0.6, h.Get(c => c.Snapshot.Task!.Progress));
         h.Do(c => c.CompleteTask());
