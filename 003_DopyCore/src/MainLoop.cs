@@ -37,11 +37,13 @@ namespace Dopy.Core
                 return func();
 
             var tcs = new TaskCompletionSource<T>();
-            _ctx.Post(_ =>
+            // Added straight to the queue, so a call after Stop throws here instead of waiting
+            // forever.
+            _q.Add((_ =>
             {
                 try { tcs.SetResult(func()); }
                 catch (Exception e) { tcs.SetException(e); }
-            }, null);
+            }, null));
             // Blocks the caller until the loop runs the function and rethrows its exception here.
             return tcs.Task.GetAwaiter().GetResult();
         }
@@ -62,7 +64,7 @@ namespace Dopy.Core
         public void Stop()
         {
             // After this, new posts are silently dropped and the loop drains what is queued then
-            // exits; a pending Invoke issued after Stop would never finish.
+            // exits; an Invoke or Send issued after Stop throws InvalidOperationException.
             _q.CompleteAdding();
         }
 
@@ -101,7 +103,7 @@ namespace Dopy.Core
                     return;
                 }
                 var done = new ManualResetEventSlim();
-                Post(_ => { try { d(state); } finally { done.Set(); } }, null);
+                _q.Add((_ => { try { d(state); } finally { done.Set(); } }, null));
                 done.Wait();
             }
         }

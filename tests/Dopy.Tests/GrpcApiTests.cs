@@ -161,4 +161,12 @@ public class GrpcApiTests : IDisposable
         _client.CompleteTask(new CompleteTaskRequest());
         Assert.Null(_client.GetState(new GetStateRequest()).Task);
     }
+
+    [Fact]
+    public void CallsAfterThePetLoopStopsFailInsteadOfHanging()
+    {
+        _h.Loop.Stop();
+        var e = Assert.Throws<RpcException>(() => _client.GetState(new GetStateRequest(), deadline: DateTime.UtcNow.AddSeconds(5)));
+        Assert.Equal(StatusCode.Unknown, e.StatusCode);
+    }
 }
