@@ -27,13 +27,12 @@ public sealed class WinSystemSignals : ISystemSignals
         }
     }
 
-    /// <summary>Lower-cased, as ContextDetector compares them.</summary>
     public ISet<string> RunningProcessNames()
     {
         var names = new HashSet<string>();
         foreach (var p in Process.GetProcesses())
         {
-            using (p) names.Add(p.ProcessName.ToLowerInvariant());
+            using (p) names.Add(p.ProcessName);
         }
         return names;
     }
