@@ -1,4 +1,3 @@
-using Dopy.Core;
 using Dopy.Core.Sprites;
 
 namespace Dopy.Core.Behavior;
@@ -12,10 +11,10 @@ public sealed class BehaviorEngine
     private sealed class PendingState
     {
         public PendingKind Kind;
-        public double D;
-        public bool B;
-        public string S1 = "";
-        public string S2 = "";
+        public double Hold;
+        public bool Persistent;
+        public string Id = "";
+        public string Variant = "";
     }
 
     private readonly struct QueuedAction
@@ -44,7 +43,7 @@ public sealed class BehaviorEngine
     public bool WallHidden { get; private set; }
     public bool Mirrored { get; private set; }
 
-    public BehaviorEngine.ActivityState CurrentActivityState
+    public ActivityState CurrentActivityState
     {
         get
         {
@@ -212,9 +211,9 @@ public sealed class BehaviorEngine
             {
                 case PendingKind.Fish: RequestFish(); break;
                 case PendingKind.Play: RequestPlay(); break;
-                case PendingKind.Work: RequestWork(po.S1); break;
-                case PendingKind.Rest: RequestRest(po.S1, null, false); break;
-                case PendingKind.Activity: RequestActivitySession(po.S1, po.S2, po.D, po.B); break;
+                case PendingKind.Work: RequestWork(po.Id); break;
+                case PendingKind.Rest: RequestRest(po.Id, null, false); break;
+                case PendingKind.Activity: RequestActivitySession(po.Id, po.Variant, po.Hold, po.Persistent); break;
             }
             return;
         }
@@ -531,7 +530,7 @@ public sealed class BehaviorEngine
         // is playing.
         if (!autonomous && IsPlayingNormalAction)
         {
-            _pending = new PendingState { Kind = PendingKind.Rest, S1 = restId };
+            _pending = new PendingState { Kind = PendingKind.Rest, Id = restId };
             Log.Info($"rest({restId}) queued, run after current action");
             return;
         }
@@ -638,7 +637,7 @@ public sealed class BehaviorEngine
         // queued.
         if (IsPlayingNormalAction)
         {
-            _pending = new PendingState { Kind = PendingKind.Work, S1 = variant };
+            _pending = new PendingState { Kind = PendingKind.Work, Id = variant };
             Log.Info($"work({variant}) queued, run after current action");
             return;
         }
@@ -883,7 +882,7 @@ public sealed class BehaviorEngine
             // dropped.
             if (persistent)
             {
-                _pending = new PendingState { Kind = PendingKind.Activity, S1 = id, S2 = variant, D = holdSeconds, B = persistent };
+                _pending = new PendingState { Kind = PendingKind.Activity, Id = id, Variant = variant, Hold = holdSeconds, Persistent = persistent };
                 Log.Info($"system activity {id} queued, run after current action");
             }
             return;
@@ -1342,7 +1341,7 @@ public sealed class BehaviorEngine
 
     // ── 自动小憩 ──
 
-    private String? PickRestVariant()
+    private string? PickRestVariant()
     {
         var pool = (Config.Profile.RestVariants ?? new List<string> { "sleep" })
             .Where(RestAvailable).ToList();
@@ -1350,7 +1349,7 @@ public sealed class BehaviorEngine
     }
 
     /// <summary>抽一个该拍做的非看光标动作（池里的真动作或 RandomClick）；同方向防抖会用到。</summary>
-    private String? PickNonLookAction()
+    private string? PickNonLookAction()
     {
         var fillers = new HashSet<string>(Config.Profile.IdleLoopList);
         // Idle fillers are excluded, so the pick always changes what the pet is doing. The click
@@ -1686,12 +1685,12 @@ public sealed class BehaviorEngine
     private void ScheduleLookAt()
     {
         var cadence = Config.Profile.LookCadence;
-        var fractal = Config.Profile.ActivityFactor;
+        var factor = Config.Profile.ActivityFactor;
         var pace = CurrentPace();
-        if (pace != null) { fractal *= pace.LookScale; }
+        if (pace != null) { factor *= pace.LookScale; }
         // The activity and look factors are floored at 0.05 to avoid dividing by zero; delays are
         // at least 0.5 s.
-        var delay = (cadence.Min + Rng.NextDouble() * (cadence.Max - cadence.Min)) * FatigueSlow() / Math.Max(0.05, fractal);
+        var delay = (cadence.Min + Rng.NextDouble() * (cadence.Max - cadence.Min)) * FatigueSlow() / Math.Max(0.05, factor);
         _nextLookAt = DateTime.UtcNow.AddSeconds(Math.Max(0.5, delay));
     }
 
