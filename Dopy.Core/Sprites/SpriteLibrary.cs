@@ -220,7 +220,7 @@ public static class SpriteLibrary
         }
         // The scale is fixed rather than fitted to the tallest canvas; only the stage size depends
         // on the frames.
-        _scale = 20.0 / 36.0;
+        _scale = TargetTallest / RefCanvasH;
         // Stage rounds up so the largest scaled canvas always fits; e.g. a 270 px tall canvas
         // gives ceil(150) = 150.
         _stage = (Math.Ceiling(maxCanvasW * _scale.Value), Math.Ceiling(maxCanvasH * _scale.Value));
