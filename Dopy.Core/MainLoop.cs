@@ -50,9 +50,9 @@ namespace Dopy.Core
 
         public void Invoke(Action action)
         {
-            Invoke(() => {
+            Invoke<object?>(() => {
                 action();
-                return (object?)null!;
+                return null;
             });
         }
 

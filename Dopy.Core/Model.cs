@@ -1,5 +1,4 @@
 using System;
-using System.Text.Json.Serialization;
 
 namespace Dopy.Core
 {
@@ -161,14 +160,14 @@ namespace Dopy.Core
     /// unknown glyphs are transparent too.</summary>
     public sealed class Palette
     {
-        private readonly System.Collections.Generic.Dictionary<char, Rgba> _map;
+        private readonly Dictionary<char, Rgba> _map;
         public string Name { get; }
-        public Palette(string name, System.Collections.Generic.Dictionary<char, Rgba> map)
+        public Palette(string name, Dictionary<char, Rgba> map)
         {
             Name = name;
             // Copies the caller's map and then forces '.' to transparent, overriding any '.' entry
             // supplied.
-            _map = new System.Collections.Generic.Dictionary<char, Rgba>(map)
+            _map = new Dictionary<char, Rgba>(map)
             {
                 ['.'] = Rgba.Clear,
             };
@@ -181,49 +180,49 @@ namespace Dopy.Core
 
     public static class PaletteLibrary
     {
-        public static readonly Palette Gray = new Palette("gray", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette Gray = new Palette("gray", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0x3A3A3A), ['b'] = Rgba.Hex(0xB8B8B8), ['l'] = Rgba.Hex(0xD2D2D2),
             ['w'] = Rgba.Hex(0xF0F0F0), ['e'] = Rgba.Hex(0x2A2A2A), ['c'] = Rgba.Hex(0xF2A6B2),
             ['m'] = Rgba.Hex(0x6E5A5A), ['s'] = Rgba.Hex(0xE8A0A8),
         });
 
-        public static readonly Palette Orange = new Palette("orange", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette Orange = new Palette("orange", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0x8A4A18), ['b'] = Rgba.Hex(0xF2A65A), ['l'] = Rgba.Hex(0xF6BE80),
             ['w'] = Rgba.Hex(0xFBE6C8), ['e'] = Rgba.Hex(0x3A2410), ['c'] = Rgba.Hex(0xEF8AA0),
             ['m'] = Rgba.Hex(0x8A5A3A), ['s'] = Rgba.Hex(0xEFA77E),
         });
 
-        public static readonly Palette Black = new Palette("black", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette Black = new Palette("black", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0x141414), ['b'] = Rgba.Hex(0x4A4A4A), ['l'] = Rgba.Hex(0x5E5E5E),
             ['w'] = Rgba.Hex(0x9A9A9A), ['e'] = Rgba.Hex(0xEDEDED), ['c'] = Rgba.Hex(0xD98AA0),
             ['m'] = Rgba.Hex(0x222222), ['s'] = Rgba.Hex(0xB06A78),
         });
 
-        public static readonly Palette White = new Palette("white", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette White = new Palette("white", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0xBDBDBD), ['b'] = Rgba.Hex(0xF4F4F4), ['l'] = Rgba.Hex(0xFFFFFF),
             ['w'] = Rgba.Hex(0xFFFFFF), ['e'] = Rgba.Hex(0x3A3A3A), ['c'] = Rgba.Hex(0xF2A6B2),
             ['m'] = Rgba.Hex(0x9A8A8A), ['s'] = Rgba.Hex(0xF0B8C0),
         });
 
-        public static readonly Palette Blue = new Palette("blue", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette Blue = new Palette("blue", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0x2E4468), ['b'] = Rgba.Hex(0x7FA8D8), ['l'] = Rgba.Hex(0xA0C2E8),
             ['w'] = Rgba.Hex(0xDCEAF8), ['e'] = Rgba.Hex(0x1C2A40), ['c'] = Rgba.Hex(0xF2A6B2),
             ['m'] = Rgba.Hex(0x3A5070), ['s'] = Rgba.Hex(0xE8A0A8),
         });
 
-        public static readonly Palette Pink = new Palette("pink", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette Pink = new Palette("pink", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0xA0496A), ['b'] = Rgba.Hex(0xF3A7C4), ['l'] = Rgba.Hex(0xF8C2D8),
             ['w'] = Rgba.Hex(0xFFE2EE), ['e'] = Rgba.Hex(0x5A2438), ['c'] = Rgba.Hex(0xE2628A),
             ['m'] = Rgba.Hex(0x9A4A68), ['s'] = Rgba.Hex(0xF0B8C8),
         });
 
-        public static readonly Palette MyCat = new Palette("mycat", new System.Collections.Generic.Dictionary<char, Rgba>
+        public static readonly Palette MyCat = new Palette("mycat", new Dictionary<char, Rgba>
         {
             ['o'] = Rgba.Hex(0x060605), ['b'] = Rgba.Hex(0x969595), ['l'] = Rgba.Hex(0xB0AFAF),
             ['w'] = Rgba.Hex(0xF0F0F0), ['e'] = Rgba.Hex(0x060605), ['c'] = Rgba.Hex(0xF2A6B2),
@@ -234,7 +233,7 @@ namespace Dopy.Core
         /// MyCat comes first so it leads any list built from All, matching the snapshot's default
         /// appearance.
         /// </summary>
-        public static readonly System.Collections.Generic.IReadOnlyList<Palette> All = new Palette[]
+        public static readonly IReadOnlyList<Palette> All = new Palette[]
         {
             MyCat, Gray, Orange, Black, White, Blue, Pink,
         };
@@ -243,12 +242,12 @@ namespace Dopy.Core
         /// An unknown or differently cased name falls back to Gray, not to the default MyCat.
         /// </summary>
         public static Palette Named(string name)
-            => System.Linq.Enumerable.FirstOrDefault(All, p => p.Name == name) ?? Gray;
+            => All.FirstOrDefault(p => p.Name == name) ?? Gray;
 
         /// <summary>
         /// A new list is built on each read.
         /// </summary>
-        public static System.Collections.Generic.IReadOnlyList<string> Names
-            => System.Linq.Enumerable.ToList(System.Linq.Enumerable.Select(All, p => p.Name));
+        public static IReadOnlyList<string> Names
+            => All.Select(p => p.Name).ToList();
     }
 }

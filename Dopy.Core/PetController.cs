@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dopy.Core.Behavior;
+using Dopy.Core.Context;
 using Dopy.Core.Platform;
 
 namespace Dopy.Core;
@@ -182,14 +183,14 @@ public sealed class PetController
     public BehaviorEngine.ActivityState ActivityState => _engine.CurrentActivityState;
 
     /// <summary>当前 profile 的系统活动配置。</summary>
-    public Context.ContextConfig? ContextConfig => _engine.Config.Profile.Context;
+    public ContextConfig? ContextConfig => _engine.Config.Profile.Context;
 
     /// <summary>启动系统活动状态；persistent 由引擎决定是否持续。</summary>
-    public void StartSystemActivity(Context.SystemActivity state, bool persistent = false)
+    public void StartSystemActivity(SystemActivity state, bool persistent = false)
     {
         // Skips silently with no configured context or no usable variant, so callers need no
         // checks of their own.
-        if (state == Context.SystemActivity.Idle) return;
+        if (state == SystemActivity.Idle) return;
         var cfg = _engine.Config.Profile.Context;
         if (cfg is null) return;
         Wake();
@@ -202,11 +203,11 @@ public sealed class PetController
             .ToList();
         if (candidates.Count == 0)
         {
-            Log.Info($"system activity {Context.SystemActivityNames.Raw(state)} has no usable variant, skip");
+            Log.Info($"system activity {state.Raw()} has no usable variant, skip");
             return;
         }
         var variant = candidates[Random.Shared.Next(candidates.Count)];
-        _engine.RequestActivitySession(Context.SystemActivityNames.Raw(state), variant, cfg.Hold, persistent);
+        _engine.RequestActivitySession(state.Raw(), variant, cfg.Hold, persistent);
     }
 
     public void StopSystemActivity()

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using Dopy.Core.Behavior;
 using Dopy.Core.Platform;
 
@@ -62,17 +63,17 @@ public sealed class ContextConfig
     public Dictionary<string, List<string>>? Variants { get; set; }
 
     // Resolved with the hardcoded default on access.
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public double AudioSustain => AudioSustainSec ?? 2.5;
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public double MovieIdle => MovieIdleSec ?? 60;
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public double Debounce => DebounceSec ?? 3;
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public double Cooldown => CooldownSec ?? 5;
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public double Hold => HoldSec ?? 15;
-    [System.Text.Json.Serialization.JsonIgnore]
+    [JsonIgnore]
     public int BreakCount => BreakActionsMax ?? 2;
 
     public HashSet<string> Bundles(string key)
