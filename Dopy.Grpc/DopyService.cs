@@ -2,6 +2,7 @@ using Dopy.Api;
 using Dopy.Core;
 using Dopy.Core.Platform;
 using Grpc.Core;
+using System.Threading.Channels;
 using Task = System.Threading.Tasks.Task;
 
 namespace Dopy.Grpc;
@@ -42,8 +43,8 @@ public sealed class DopyService : Dopy.Api.Dopy.DopyBase
         Log.Info("streamState client subscribed");
         // The channel is unbounded so the subscriber callback, which runs on the UI thread, never
         // blocks; snapshots queue here until the network writer catches up.
-        var channel = System.Threading.Channels.Channel.CreateUnbounded<PetSnapshot>(
-            new System.Threading.Channels.UnboundedChannelOptions { SingleReader = true });
+        var channel = Channel.CreateUnbounded<PetSnapshot>(
+            new UnboundedChannelOptions { SingleReader = true });
 
         // Subscribing goes through the dispatcher because the controller is only touched on the UI
         // thread.
@@ -122,7 +123,7 @@ public sealed class DopyService : Dopy.Api.Dopy.DopyBase
         // An unknown mode value from a newer client maps to Autonomous rather than failing.
         var mode = DopyMapping.FromProtoMode(request.Mode);
         _dispatcher.Invoke(() => _controller.SetMode(mode));
-        return Task.FromResult(Ok("mode " + EnumNames.Raw(mode)));
+        return Task.FromResult(Ok("mode " + mode.Raw()));
     }
 
     public override Task<ActionReply> SetVisible(SetVisibleRequest request, ServerCallContext context)
