@@ -12,7 +12,7 @@ namespace Dopy.App.UI;
 /// <para>	The cat element (and the control bar row below it) stay hit-test invisible: the whole window region in
 /// clickthrough is hit-testable while this overlay window is active, so if the cat stole hits, the system
 /// would see no gap between the two windows — nothing would fall through and the cat's own controls would be
-/// unreachable. Cat hits instead go through <see cref="MainWindow.OnStageHit"/>, which checks the window's
+/// unreachable. Cat hits instead go through <see cref="CatHit"/>, which checks the window's
 /// non-transparent pixels.	</para>
 /// </remarks>
 public sealed class CatElement : FrameworkElement
@@ -76,7 +76,7 @@ public sealed class CatElement : FrameworkElement
 	private static double IdleHeadOffset() {
 		double scale = PetSizeSettings.SpriteScale;
 		// Fallback source height used when the sit frame is missing or reports no height.
-		double frameH = 270;
+		double frameH = Core.Sprites.SpriteLibrary.RefCanvasH;
 		var f = Core.Sprites.SpriteLibrary.FramePath("stand_sit", 0);
 		if (f is not null) {
 			var (_, ph) = Core.Sprites.SpriteLibrary.PixelSize(f);
@@ -199,12 +199,12 @@ public sealed class CatElement : FrameworkElement
 			left + bubbleW - o - scale);
 		var tailLeftX = Math.Round(tipX - 1.5 * scale);
 		var tailRightX = Math.Round(tipX - 0.5 * scale);
-		var tailHalfX = scale;
+		var shadowOffset = scale;
 		// The shadow is drawn first, offset one scale unit down and right, so the body paints over
 		// all but its edge.
-		Fill(left + tailHalfX, top + tailHalfX, bubbleW, bubbleH, shadow);
-		Fill(tailLeftX + tailHalfX, bodyTop + tailHalfX, 3 * scale, scale, shadow);
-		Fill(tailRightX + tailHalfX, bodyTop + scale + tailHalfX, scale, scale, shadow);
+		Fill(left + shadowOffset, top + shadowOffset, bubbleW, bubbleH, shadow);
+		Fill(tailLeftX + shadowOffset, bodyTop + shadowOffset, 3 * scale, scale, shadow);
+		Fill(tailRightX + shadowOffset, bodyTop + scale + shadowOffset, scale, scale, shadow);
 		Fill(left, top, bubbleW, bubbleH, edge);
 		Fill(left + o, top + o, bubbleW - 2 * o, bubbleH - 2 * o, fill);
 		Fill(tailLeftX, bodyTop, 3 * scale, scale, edge);
@@ -399,9 +399,8 @@ public sealed class CatElement : FrameworkElement
 				new SolidColorBrush(Color.FromArgb(0xC0, 0xFF, 0xFF, 0xFF)), 1.0);
 			dc.DrawText(ft, new Point(x, y));
 			x += 10;
-			// Each Z rises by HoverSlack, 12 units, so this spacing changes with the hover slack
-			// constant.
-			y -= HoverSlack;
+			// Each Z rises by 12 units.
+			y -= 12;
 		}
 	}
 
@@ -429,7 +428,7 @@ public sealed class CatElement : FrameworkElement
 			var ft = new FormattedText($"{pct}%", CultureInfo.CurrentUICulture, FlowDirection.LeftToRight,
 				new Typeface(Font, FontStyles.Normal, FontWeights.SemiBold, FontStretches.Normal), 9,
 				Brushes.White, 1.0);
-			dc.DrawText(ft, new Point(center.X - 10, center.Y + HoverSlack));
+			dc.DrawText(ft, new Point(center.X - 10, center.Y + 12));
 		}
 	}
 

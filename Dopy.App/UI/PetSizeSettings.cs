@@ -37,7 +37,7 @@ internal static class PetSizeSettings
         var (found, left, right, top, bottom, _, _) = SpriteImageCache.Bounds("stand_sit", 0);
         // The size is measured as the larger of the inclusive pixel width and height. 270 is used
         // if the sprite is not found.
-        return found ? Math.Max(right - left + 1, bottom - top + 1) : 270;
+        return found ? Math.Max(right - left + 1, bottom - top + 1) : SpriteLibrary.RefCanvasH;
     }
 
     /// <summary>The pet's actual square body window, derived from the current ground

@@ -142,7 +142,7 @@ public sealed class PetWindow : Window
 
         // Tool-window + layered + no-activate so we can toggle click-through.
         long ex = Win32Interop.GetExStyle(_hwnd);
-        ex |= Win32Interop.WS_EX_TOOLWINDOW | Win32Interop.WS_EX_LAYERED | 0x08000000L;
+        ex |= Win32Interop.WS_EX_TOOLWINDOW | Win32Interop.WS_EX_LAYERED | Win32Interop.WS_EX_NOACTIVATE;
         Win32Interop.SetExStyle(_hwnd, ex);
         SetPassthrough(true);
 
@@ -212,13 +212,13 @@ public sealed class PetWindow : Window
 
         // Hover uses a 12 DIP tolerance, looser than the 4 DIP used for presses. The bar then
         // appears slightly before the pointer reaches the sprite.
-        bool overCat = _cat.CatHit(cursorWin, 12);
+        bool overCat = _cat.CatHit(cursorWin, CatElement.HoverSlack);
         bool overBar = _barShown
             && _bar.Visibility == Visibility.Visible
             && new Rect(Canvas.GetLeft(_bar), Canvas.GetTop(_bar), _bar.PreferredWidth, _bar.PreferredHeight).Contains(cursorWin);
-        SquareResizeHandle? nativeResizeHandle = _cat.ResizeHit(cursorWin);
-        bool overResize = nativeResizeHandle != null;
-        bool catured = overCat || overBar || overResize;
+        SquareResizeHandle? hoveredHandle = _cat.ResizeHit(cursorWin);
+        bool overResize = hoveredHandle != null;
+        bool captured = overCat || overBar || overResize;
 
         // Resize-square cursor.
         if (_cat.Resizing && _resizeHandle == null)
@@ -226,20 +226,20 @@ public sealed class PetWindow : Window
             // The handle's X/Y pick the arrow. X of 0 gives a vertical arrow and Y of 0 a
             // horizontal one. Equal non-zero X and Y use the NW–SE diagonal, and any other handle
             // uses NE–SW.
-            Cursor = nativeResizeHandle switch
+            Cursor = hoveredHandle switch
             {
-                null => System.Windows.Input.Cursors.Arrow,
-                { X: 0 } => System.Windows.Input.Cursors.SizeNS,
-                { Y: 0 } => System.Windows.Input.Cursors.SizeWE,
-                { X: var x, Y: var y } when x == y => System.Windows.Input.Cursors.SizeNWSE,
-                _ => System.Windows.Input.Cursors.SizeNESW,
+                null => Cursors.Arrow,
+                { X: 0 } => Cursors.SizeNS,
+                { Y: 0 } => Cursors.SizeWE,
+                { X: var x, Y: var y } when x == y => Cursors.SizeNWSE,
+                _ => Cursors.SizeNESW,
             };
         }
         
         // Pass-through: outside the cat, the bar and the resize handles
         // we let clicks through to what's behind.
-        SetPassthrough(!catured && !_isDragging && _resizeHandle == null);
-        SetHovering(catured);
+        SetPassthrough(!captured && !_isDragging && _resizeHandle == null);
+        SetHovering(captured);
     }
 
     private void SetPassthrough(bool on)
@@ -430,7 +430,7 @@ public sealed class PetWindow : Window
 
         if (!active)
         {
-            Cursor = System.Windows.Input.Cursors.Arrow;
+            Cursor = Cursors.Arrow;
         }
         _resizeHandle = null;
         // Any pending click is dropped, so a tap that toggled resize can't later fire a click
@@ -519,7 +519,7 @@ public sealed class PetWindow : Window
             e.Handled = true;
             return;
         }
-        if (!_cat.CatHit(p, 4)) return;
+        if (!_cat.CatHit(p, CatElement.ClickSlack)) return;
 
         // WPF counts clicks on the press only, so the count is taken here. Taking the max keeps
         // the highest count seen in the grace window: a quick second press brings 2, and one
@@ -544,7 +544,7 @@ public sealed class PetWindow : Window
         {
             Point c = CursorDip();
             var square = SquareResizeGeometry.Drag(_resizeStartSquare, handle, c.X - _resizeMouseStart.X,
-                c.Y - _resizeMouseStart.Y, 80, 240);
+                c.Y - _resizeMouseStart.Y, PetSizeSettings.Minimum, PetSizeSettings.Maximum);
             // Size is not persisted on every move. OnMouseUp saves once when the handle is
             // released.
             ResizePet(square.Size, square, persist: false);
@@ -660,7 +660,7 @@ public sealed class PetWindow : Window
     /// <summary>Right-click on the cat opens the settings/actions menu beside it.</summary>
     private void OnRightDown(object sender, MouseButtonEventArgs e)
     {
-        if (!_cat.CatHit(e.GetPosition(_cat), 4)) return;
+        if (!_cat.CatHit(e.GetPosition(_cat), CatElement.ClickSlack)) return;
         ContextMenu? menu = ContextMenuProvider?.Invoke();
         if (menu == null) return;
 
@@ -750,11 +750,10 @@ public sealed class PetWindow : Window
         // pushes the stage that far past the screen edge, so the sprite's visible pixels meet the
         // edge.
         double wallInset = SpriteImageCache.PeekWallInset("peekright") * PetSizeSettings.ScaleRatio + 1; // border-width + 1 at current displayed size
-        double top = Top;
         return side switch
         {
-            WallSide.Left => new Point(s.Left - stage.X - wallInset, top),
-            WallSide.Right => new Point(s.Right - (stage.X + stage.Width) + wallInset, top),
+            WallSide.Left => new Point(s.Left - stage.X - wallInset, Top),
+            WallSide.Right => new Point(s.Right - (stage.X + stage.Width) + wallInset, Top),
             _ => null,
         };
     }
@@ -806,7 +805,7 @@ public sealed class PetWindow : Window
         if (WallOrigin(side) is not { } target) return;
         // A walk slide takes the walk-out animation's length times 0.7, with a floor of 0.3 s. A
         // 1.0 s animation gives 0.7 s, and a 0.2 s one gives 0.3 s.
-        double duration = walk ? Math.Max(0.3, SpriteLibrary.Duration("walkoutright") * HoverHideGrace) : 0.3;
+        double duration = walk ? Math.Max(0.3, SpriteLibrary.Duration("walkoutright") * 0.7) : 0.3;
         SlideWindow(target, duration);
     }
 
