@@ -283,7 +283,7 @@ public partial class App : Application
     /// 设置 e.Handled = true 防止应用程序崩溃，使应用在异常后仍能继续运行。
     /// 这对于桌宠场景非常重要：即使动画解析出现问题，也不影响整体功能。
     /// </summary>
-    private void OnUiUnhandledException(object sender, System.Windows.Threading.DispatcherUnhandledExceptionEventArgs e)
+    private void OnUiUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
     {
         Log.Error($"UI unhandled exception (kept alive): {e.Exception}");
         // The app keeps running after any UI-thread exception; the state it leaves behind is not

@@ -24,7 +24,7 @@ public static class SpriteImageCache
     private sealed class Frame
     {
         public BitmapSource? Image;
-        public byte[] Alpha = System.Array.Empty<byte>();
+        public byte[] Alpha = Array.Empty<byte>();
         public int W;
         public int H;
 
@@ -112,13 +112,13 @@ public static class SpriteImageCache
                 H = h,
                 HasContent = maxX >= 0,
                 // Clamp the sentinels when the frame has no content (HasContent == false).
-                MinCol = System.Math.Min(minX, w - 1),
-                MaxCol = System.Math.Max(maxX, 0),
-                MinRow = System.Math.Min(minY, h - 1),
-                MaxRow = System.Math.Max(maxY, 0),
+                MinCol = Math.Min(minX, w - 1),
+                MaxCol = Math.Max(maxX, 0),
+                MinRow = Math.Min(minY, h - 1),
+                MaxRow = Math.Max(maxY, 0),
             };
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             // Treat an unexpected file/decode error as a missing frame; the null
             // entry is cached so the file is not retried.
@@ -142,11 +142,11 @@ public static class SpriteImageCache
         string? path = SpriteLibrary.FramePath(action, index);
         if (path is null)
         {
-            return (System.Array.Empty<byte>(), 0, 0);
+            return (Array.Empty<byte>(), 0, 0);
         }
         Frame? frame = LoadFrame(path);
         return frame is null
-            ? (System.Array.Empty<byte>(), 0, 0)
+            ? (Array.Empty<byte>(), 0, 0)
             : (frame.Alpha, frame.W, frame.H);
     }
 
@@ -201,7 +201,7 @@ public static class SpriteImageCache
         // stageW=220 and w=100 at scale 2 that is 10, for a total of 50.
         double inset = (stageW - subjectW) / 2.0;
         // Clamped at 0 for when the scaled frame is wider than the stage.
-        return System.Math.Max(0, offsetRight + inset);
+        return Math.Max(0, offsetRight + inset);
     }
 
     /// <summary>

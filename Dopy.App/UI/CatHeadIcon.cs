@@ -12,14 +12,14 @@ public static class CatHeadIcon
 	/// <summary>
 	/// Design grid size; all coordinates below are in grid units, scaled by k = px / 36.
 	/// </summary>
-	private const double G = 36.0;
+	private const double GridSize = 36.0;
 
 	/// <summary>	Returns a pixel-aligned, pre-multiplied BGRA icon rendered at ~3× supersampling for crisp scaling.	</summary>
 	public static BitmapSource Image(bool blink, double pointSize = 18) =>
 		Render((int)Math.Round(pointSize * 3), blink);
 
 	private static BitmapSource? Render(int px, bool blink) {
-		var k = px / G;
+		var k = px / GridSize;
 		var black = new SolidColorBrush(Color.FromRgb(20, 20, 20));
 		black.Freeze();
 		Geometry? body = null;

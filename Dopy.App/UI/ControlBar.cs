@@ -162,7 +162,7 @@ public sealed class ControlBar : Border
             FontSize = FontSizePt,
             Foreground = Brushes.White,
             Background = NormalBg,
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
             Tag = cmd,
             Focusable = false,
             Template = GlassButtonTemplate(),
@@ -187,7 +187,7 @@ public sealed class ControlBar : Border
         border.SetValue(Border.BorderBrushProperty, new SolidColorBrush(Color.FromArgb(0x42, 0xFF, 0xFF, 0xFF)));
         // The button background is template-bound, so assigning Background on a button (hover,
         // keep-awake) changes this border's fill.
-        border.SetValue(Border.BackgroundProperty, new System.Windows.TemplateBindingExtension(Control.BackgroundProperty));
+        border.SetValue(Border.BackgroundProperty, new TemplateBindingExtension(Control.BackgroundProperty));
         var presenter = new FrameworkElementFactory(typeof(ContentPresenter));
         presenter.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
         presenter.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
@@ -204,7 +204,7 @@ public sealed class ControlBar : Border
         _keepAwakeButton.Tag = "keepawake";
         _keepAwakeButton.Background = _keepAwakeActive
             ? new SolidColorBrush(Color.FromArgb(140, 52, 199, 89))
-            : new SolidColorBrush(Color.FromArgb(0x33, 0xFF, 0xFF, 0xFF));
+            : NormalBg;
     }
 
     private Button? _keepAwakeButton;

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Dopy.Core.Sprites;
 
 namespace Dopy.App.UI;
@@ -24,10 +25,10 @@ public static class TrayCatAnimator
     /// <summary>
     /// Returns frozen frames scaled to the given height, in loop order.
     /// </summary>
-    public static IReadOnlyList<System.Windows.Media.Imaging.BitmapSource> Frames(double pointHeight)
+    public static IReadOnlyList<BitmapSource> Frames(double pointHeight)
     {
         SpriteLibrary.LoadAll();
-        var result = new List<System.Windows.Media.Imaging.BitmapSource>();
+        var result = new List<BitmapSource>();
         foreach (int i in LoopFrames)
         {
             // Frames with no file or a failed decode are skipped, so the list can be shorter than
@@ -37,7 +38,7 @@ public static class TrayCatAnimator
             {
                 continue;
             }
-            System.Windows.Media.Imaging.BitmapSource? cropped = LoadCroppedFrame(path);
+            BitmapSource? cropped = LoadCroppedFrame(path);
             if (cropped is null)
             {
                 continue;
@@ -45,47 +46,47 @@ public static class TrayCatAnimator
             // Output width keeps the crop's aspect ratio, so a 16-point height gives 16 * 286 /
             // 207, about 22.1 points wide; sx and sy differ when a source frame is not 389x270 in
             // proportion.
-            double size = pointHeight * (CropRect.Width / CropRect.Height);
-            double sx = size / cropped.PixelWidth;
+            double width = pointHeight * (CropRect.Width / CropRect.Height);
+            double sx = width / cropped.PixelWidth;
             double sy = pointHeight / cropped.PixelHeight;
-            var transform = new System.Windows.Media.Imaging.TransformedBitmap(cropped, new ScaleTransform(sx, sy));
+            var transform = new TransformedBitmap(cropped, new ScaleTransform(sx, sy));
             transform.Freeze();
             result.Add(transform);
         }
         return result;
     }
 
-    private static System.Windows.Media.Imaging.BitmapSource? LoadCroppedFrame(string path)
+    private static BitmapSource? LoadCroppedFrame(string path)
     {
         try
         {
             using FileStream stream = File.OpenRead(path);
-            var decoder = new System.Windows.Media.Imaging.PngBitmapDecoder(
+            var decoder = new PngBitmapDecoder(
                 stream,
-                System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-                System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
-            System.Windows.Media.Imaging.BitmapSource frame = decoder.Frames[0];
-            if (frame.Format != System.Windows.Media.PixelFormats.Bgra32)
+                BitmapCreateOptions.PreservePixelFormat,
+                BitmapCacheOption.OnLoad);
+            BitmapSource frame = decoder.Frames[0];
+            if (frame.Format != PixelFormats.Bgra32)
             {
-                frame = new System.Windows.Media.Imaging.FormatConvertedBitmap(frame, System.Windows.Media.PixelFormats.Bgra32, null, 0);
+                frame = new FormatConvertedBitmap(frame, PixelFormats.Bgra32, null, 0);
             }
             // The crop rectangle is scaled from the 389x270 reference to the actual pixel size, so
             // a 778x540 frame crops at 56,64 with size 572x414.
             double sx = frame.PixelWidth / 389.0;
             double sy = frame.PixelHeight / 270.0;
-            int x = (int)System.Math.Round(CropRect.X * sx);
-            int y = (int)System.Math.Round(CropRect.Y * sy);
-            int w = (int)System.Math.Round(CropRect.Width * sx);
-            int h = (int)System.Math.Round(CropRect.Height * sy);
+            int x = (int)Math.Round(CropRect.X * sx);
+            int y = (int)Math.Round(CropRect.Y * sy);
+            int w = (int)Math.Round(CropRect.Width * sx);
+            int h = (int)Math.Round(CropRect.Height * sy);
             // Rounding can push the crop past the frame edge; clamping keeps CroppedBitmap inside
             // the source, and a non-positive size means nothing to show.
-            w = System.Math.Min(w, frame.PixelWidth - x);
-            h = System.Math.Min(h, frame.PixelHeight - y);
+            w = Math.Min(w, frame.PixelWidth - x);
+            h = Math.Min(h, frame.PixelHeight - y);
             if (w <= 0 || h <= 0)
             {
                 return null;
             }
-            var cropped = new System.Windows.Media.Imaging.CroppedBitmap(frame, new System.Windows.Int32Rect(x, y, w, h));
+            var cropped = new CroppedBitmap(frame, new Int32Rect(x, y, w, h));
             cropped.Freeze();
             return cropped;
         }

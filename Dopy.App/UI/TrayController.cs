@@ -91,7 +91,7 @@ public sealed class TrayController
     {
         var menu = new ContextMenu();
         // Disabled title at the top
-        var header = new MenuItem { Header = $"Dopy Cat", IsEnabled = false };
+        var header = new MenuItem { Header = "Dopy Cat", IsEnabled = false };
         menu.Items.Add(header);
         menu.Items.Add(new Separator());
 
