@@ -301,12 +301,12 @@ public sealed class PetWindow : Window
             // On the right wall the bar starts just outside the content's left face. On the left
             // wall it ends just outside the right face, each 6 DIP away.
             x = right ? contentRect.X - faceGap : contentRect.X + contentRect.Width + faceGap - bw;
-            y = contentRect.Y + contentRect.Height + 4;
+            y = contentRect.Y + contentRect.Height + CatElement.ControlBarGap;
         }
         else
         {
             x = stage.X + stage.Width / 2 - bw / 2;
-            y = stage.Y + stage.Height + 4; // just below the cat
+            y = stage.Y + stage.Height + CatElement.ControlBarGap; // just below the cat
         }
 
         // Both bounds keep a 2 DIP margin. The left bound is applied again on the next lines, so
